@@ -12,8 +12,9 @@ namespace UnityEngine
 {
     public static class Engine
     {
-        // Each frame advances the real-time clock by this step, so waits take frames, not seconds.
-        public const float FrameStep = 0.1f;
+        // Each frame advances the real-time clock by this step, so waits take frames, not seconds. A
+        // power of two keeps the sums exact.
+        public const float FrameStep = 0.125f;
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<SceneData> scenes = new List<SceneData>();
         internal static SceneData active, persistent;
