@@ -43,6 +43,22 @@ public abstract class GameTest : IDisposable
         return copy;
     }
 
+    protected static void StartSpaceCenter()
+    {
+        Layouts.NewGame();
+        Layouts.SpaceCenter();
+        Layouts.Run(10);
+    }
+
+    protected static void StartVab()
+    {
+        Layouts.NewGame();
+        Layouts.Editor(EditorFacility.VAB);
+        Layouts.Run(3);
+    }
+
+    protected static Cubemap StockReflection { get { return EditorCamera.Instance.GetComponent<VABCamera>().VABReflection; } }
+
     protected void RunUntilLogged(string start)
     {
         for (int i = 0; i < 1000 && !log.Any(line => line.StartsWith(start)); i++) Engine.Frame();

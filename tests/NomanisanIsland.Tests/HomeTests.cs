@@ -71,9 +71,7 @@ public class HomeTests : GameTest
     [Fact]
     public void SpaceCenterCameraHangsFromTheIslandPivotAtTheFittedDistance()
     {
-        Layouts.NewGame();
-        Layouts.SpaceCenter();
-        Layouts.Run(10);
+        StartSpaceCenter();
         SpaceCenterCamera2 view = Object.FindObjectOfType<SpaceCenterCamera2>();
         Assert.Equal("NomanisanOverviewPivot", view.transform.parent.name);
         Assert.Equal("NomanisanIsland", view.transform.parent.parent.name);
@@ -87,9 +85,7 @@ public class HomeTests : GameTest
     [Fact]
     public void OverviewUpkeepResetsToTranslateAndFollowsMovesWithinTheIsland()
     {
-        Layouts.NewGame();
-        Layouts.SpaceCenter();
-        Layouts.Run(10);
+        StartSpaceCenter();
         SpaceCenterCamera2 view = Object.FindObjectOfType<SpaceCenterCamera2>();
         Transform pivot = view.transform.parent;
         view.mode = SpaceCenterCamera2.CameraMode.Free;

@@ -13,9 +13,7 @@ public class VabTests : GameTest
     [Fact]
     public void ToolbarButtonOpensTheVabOrPostsAMessageAndGoesWithTheAddOn()
     {
-        Layouts.NewGame();
-        Layouts.SpaceCenter();
-        Layouts.Run(10);
+        StartSpaceCenter();
         ApplicationLauncherButton button = Assert.Single(Resources.FindObjectsOfTypeAll<ApplicationLauncherButton>());
         Assert.Equal("NomanisanIsland/UI/IslandVAB", button.name);
         button.SetTrue(true);
@@ -30,9 +28,7 @@ public class VabTests : GameTest
     [Fact]
     public void FactoryRoomIsBuiltAtTheSpawnPointScaledAndRebuiltForNewBounds()
     {
-        Layouts.NewGame();
-        Layouts.Editor(EditorFacility.VAB);
-        Layouts.Run(3);
+        StartVab();
         Transform room = Find(Room);
         // The camera start distance 30 over 22 is the largest ratio.
         Assert.Equal(30f / 22f, room.localScale.x, 4);
@@ -83,22 +79,17 @@ public class VabTests : GameTest
     [Fact]
     public void VabReflectionIsTheFactoryPanoramaUntilTheAddOnIsDisabled()
     {
-        Layouts.NewGame();
-        Layouts.Editor(EditorFacility.VAB);
-        Cubemap stock = RenderSettings.customReflection;
-        Layouts.Run(3);
+        StartVab();
         Assert.Equal("Nomanisan DPC factory reflection", RenderSettings.customReflection.name);
         Assert.Equal(128, RenderSettings.customReflection.width);
         Object.FindObjectOfType<NomanisanVAB>().enabled = false;
-        Assert.Same(stock, RenderSettings.customReflection);
+        Assert.Same(StockReflection, RenderSettings.customReflection);
     }
 
     [Fact]
     public void CutawayHidesRoofWallsAndConnectorWhileTheCameraIsOutsideTheRock()
     {
-        Layouts.NewGame();
-        Layouts.Editor(EditorFacility.VAB);
-        Layouts.Run(3);
+        StartVab();
         Transform view = EditorCamera.Instance.cam.transform;
         Vector3 start = view.position;
         GameObject connector = Find("Nomanisan cliff connection").gameObject;
@@ -116,22 +107,17 @@ public class VabTests : GameTest
     [Fact]
     public void LeavingTheVabRemovesTheRoomAndPutsTheStockReflectionBack()
     {
-        Layouts.NewGame();
-        Layouts.Editor(EditorFacility.VAB);
-        Cubemap stock = RenderSettings.customReflection;
-        Layouts.Run(3);
+        StartVab();
         EditorDriver.editorFacility = EditorFacility.SPH;
         Engine.Frame();
         Assert.Null(Find(Room));
-        Assert.Same(stock, RenderSettings.customReflection);
+        Assert.Same(StockReflection, RenderSettings.customReflection);
     }
 
     [Fact]
     public void AFailedRoomTurnsTheAddOnOffAndRestoresTheStockInterior()
     {
-        Layouts.NewGame();
-        Layouts.Editor(EditorFacility.VAB);
-        Layouts.Run(3);
+        StartVab();
         Object.Destroy(GameDatabase.Instance.GetModelPrefab("NomanisanIsland/Models/Nomanisan_StageFloor"));
         NewBounds(80f);
         Layouts.Run(3);
