@@ -20,7 +20,7 @@ public sealed class KSPAddon : Attribute
     }
 }
 
-public enum GameScenes { LOADING, MAINMENU, SPACECENTER, EDITOR, FLIGHT }
+public enum GameScenes { LOADING, SPACECENTER, EDITOR }
 
 public sealed class Game { }
 

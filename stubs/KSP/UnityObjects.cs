@@ -62,8 +62,6 @@ namespace UnityEngine
             GameObject owner = target as GameObject ?? ((Component)target).gameObject;
             SceneManager.MoveGameObjectToScene(owner, new Scene(Engine.Persistent));
         }
-
-        public override string ToString() { return name; }
     }
 
     public sealed class GameObject : Object
@@ -71,8 +69,6 @@ namespace UnityEngine
         internal List<Component> components = new List<Component>();
         internal SceneData sceneData;
         bool active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -223,11 +219,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get { return parentTransform; }
-            set { SetParent(value, true); }
-        }
+        public Transform parent { get { return parentTransform; } }
 
         public Vector3 position
         {
@@ -242,8 +234,6 @@ namespace UnityEngine
         }
 
         internal Vector3 lossyScale { get { return parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale); } }
-
-        public void SetParent(Transform newParent) { SetParent(newParent, true); }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

@@ -28,7 +28,7 @@ public class RuleTests : GameTest
     [InlineData(0f, 10.5f, -0.2f, false)]
     public void RockSilhouetteInterpolatesBetweenSlicesWithHysteresis(float x, float z, float margin, bool inside)
     {
-        NomanisanVAB vab = new GameObject().AddComponent<NomanisanVAB>();
+        NomanisanVAB vab = new GameObject("VAB").AddComponent<NomanisanVAB>();
         List<float[]> slices = (List<float[]>)typeof(NomanisanVAB).GetField("slices", Private).GetValue(vab);
         slices.Add(new[] { 0f, -10f, 10f, -10f, 10f });
         slices.Add(new[] { 10f, -6f, 6f, -10f, 10f });
