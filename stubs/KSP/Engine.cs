@@ -64,10 +64,14 @@ namespace UnityEngine
             return new Scene(scene);
         }
 
+        internal static GameObject[] Roots(SceneData scene)
+        {
+            return objects.Where(o => o.sceneData == scene && o.transform.parent == null).ToArray();
+        }
+
         static void Unload(SceneData scene)
         {
-            foreach (GameObject root in objects.Where(o => o.sceneData == scene && o.transform.parent == null).ToArray())
-                Object.Destroy(root);
+            foreach (GameObject root in Roots(scene)) Object.Destroy(root);
             scene.loaded = false;
             scenes.Remove(scene);
         }
@@ -224,9 +228,8 @@ namespace UnityEngine.SceneManagement
 
         public void GetRootGameObjects(List<GameObject> rootGameObjects)
         {
-            SceneData scene = data;
             rootGameObjects.Clear();
-            rootGameObjects.AddRange(Engine.objects.Where(o => o.sceneData == scene && o.transform.parent == null));
+            rootGameObjects.AddRange(Engine.Roots(data));
         }
 
         public static bool operator ==(Scene a, Scene b) { return a.data == b.data; }
