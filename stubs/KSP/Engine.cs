@@ -76,12 +76,13 @@ namespace UnityEngine
             scenes.Remove(scene);
         }
 
-        // Destroys every object and scene, and starts the clock and the log anew.
+        // Destroys every object, prefabs included, and every scene, and starts the clock anew.
         public static void Reset()
         {
             foreach (GameObject gameObject in objects.Where(o => o.transform.parent == null).ToArray())
                 Object.Destroy(gameObject);
-            foreach (SceneData scene in scenes.ToArray()) Unload(scene);
+            foreach (SceneData scene in scenes) scene.loaded = false;
+            scenes.Clear();
             active = persistent = null;
             routines.Clear();
             pressed.Clear();
@@ -138,7 +139,7 @@ namespace UnityEngine
                     behaviour.awoken = true;
                     Call(behaviour, "Awake");
                 }
-                bool live = activeNow && behaviour.enabled && !behaviour.destroyed;
+                bool live = activeNow && behaviour.enabled;
                 if (live == behaviour.live) continue;
                 behaviour.live = live;
                 Call(behaviour, live ? "OnEnable" : "OnDisable");
