@@ -138,7 +138,7 @@ public sealed class NomanisanVAB : MonoBehaviour
 
     static GameObject Place(GameObject prefab, Transform parent, string name, Vector3 local, float heading, float scale)
     {
-        GameObject instance = (GameObject)Instantiate(prefab, parent, false);
+        GameObject instance = Instantiate(prefab, parent, false);
         instance.name = name;
         instance.transform.localPosition = local;
         instance.transform.localRotation = Quaternion.Euler(0f, heading, 0f);

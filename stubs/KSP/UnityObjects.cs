@@ -33,10 +33,10 @@ namespace UnityEngine
             return copy;
         }
 
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject source = (GameObject)original;
+            GameObject source = original as GameObject;
             GameObject copy = source.CopyTree(null);
             if (instantiateInWorldSpace) {
                 copy.transform.localPosition = source.transform.position;
@@ -45,7 +45,7 @@ namespace UnityEngine
             if (parent != null) copy.transform.SetParent(parent, instantiateInWorldSpace);
             else Engine.MoveTree(copy, Engine.ActiveScene);
             Engine.Sync(copy);
-            return copy;
+            return copy as T;
         }
 
         public static T FindObjectOfType<T>() where T : Object
