@@ -153,12 +153,12 @@ public sealed class NomanisanHome : MonoBehaviour
             string targetName = target == runway ? runwayName : launchName;
             Transform root = FindGroup(targetName);
             SpaceCenterCamera2 view = FindObjectOfType<SpaceCenterCamera2>();
-            Camera screen = FlightCamera.fetch == null ? null : FlightCamera.fetch.mainCamera;
+            Camera mainCamera = FlightCamera.fetch == null ? null : FlightCamera.fetch.mainCamera;
             CelestialBody home = FlightGlobals.GetHomeBody();
             // The field of view is kept inside (0, 179) so the tangent in FitDistance stays finite
             // and positive.
             if (root == null || view == null || !view.isActiveAndEnabled || view.GetCameraTransform() == null ||
-                screen == null || screen.aspect <= 0f || screen.fieldOfView <= 0f || screen.fieldOfView >= 179f ||
+                mainCamera == null || mainCamera.aspect <= 0f || mainCamera.fieldOfView <= 0f || mainCamera.fieldOfView >= 179f ||
                 home == null || home.pqsController == null)
             {
                 waitingReason = "waiting for the island group and the initialized Space Center camera";
@@ -180,7 +180,7 @@ public sealed class NomanisanHome : MonoBehaviour
                     .SetValue(settingsInstance, true);
                 kkType.GetField("lastLaunchSiteUsed", BindingFlags.Public | BindingFlags.Instance).SetValue(kk, targetName);
                 cameraType.GetMethod("SetSpaceCenterCam", BindingFlags.Public | BindingFlags.Static).Invoke(null, new[] { target });
-                candidate.Frame(screen, home.pqsController);
+                candidate.Frame(mainCamera, home.pqsController);
                 kkType.GetMethod("UpdateCache", BindingFlags.Instance | BindingFlags.Public).Invoke(kk, null);
                 overview = candidate;
             }
@@ -402,9 +402,9 @@ internal sealed class IslandOverview
         return result;
     }
 
-    internal void Frame(Camera lens, PQS pqs)
+    internal void Frame(Camera mainCamera, PQS pqs)
     {
-        distance = FitDistance(terrain, lens.fieldOfView, lens.aspect);
+        distance = FitDistance(terrain, mainCamera.fieldOfView, mainCamera.aspect);
         // Limits never shrink below the camera's originals. Max zoom is at least twice the fit
         // distance, and speed is at least 12% of it.
         limit = Mathf.Max(oldMax, distance * 2f);
